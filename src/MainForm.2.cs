@@ -183,7 +183,7 @@ namespace LorreTec
             ConfigureButton(detectButton, "DETECTAR NOVAMENTE", Surface2, TextPrimary, 150);
             detectButton.Location = new Point(824, 12);
             detectButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            detectButton.Click += DetectGpuClicked;
+            detectButton.Click += delegate { DetectGpuAsync(); };
             gpuCard.Controls.Add(detectButton);
 
             AddGpuField(gpuCard, "GPU", out gpuNameValue, 18, 49, 335);
@@ -357,7 +357,7 @@ namespace LorreTec
             ConfigureButton(startButton, "INICIAR TESTES", Accent, Color.White, 190);
             startButton.Location = new Point(0, 2);
             startButton.Height = 44;
-            startButton.Click += StartClicked;
+            startButton.Click += delegate { StartRun(); };
             footer.Controls.Add(startButton);
 
             skipButton = new FlatButton();

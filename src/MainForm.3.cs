@@ -198,94 +198,6 @@ namespace LorreTec
             return builder.ToString();
         }
 
-        private async void StartClicked(object sender, EventArgs e)
-        {
-            if (isRunning) return;
-            if (!useHeaven.Checked && !useValley.Checked && !useSuperposition.Checked && !useFurmark2.Checked && !useGravityMark.Checked)
-            {
-                MessageBox.Show("Selecione ao menos um benchmark para iniciar a suite.", "Nenhum teste selecionado", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
-
-            SuiteConfig config = ReadConfig();
-            saveConfig();
-            cancellation = new CancellationTokenSource();
-            CancellationToken token = cancellation.Token;
-            isRunning = true;
-            results.Clear();
-            ResetTestStatuses();
-            SetControlsRunning(true);
-            SetStatus("EM EXECUCAO", Accent);
-
-            float dpiScale;
-            DisplaySelection resolvedDisplay = await AcquireTestDisplayScaleAsync(config, token, out dpiScale);
-            config.Display = resolvedDisplay;
-            ShowTelemetryOverlay(ConfigWithAutomaticGpuZ(config).Display);
-
-            AppendLog(Line('─'), Accent, false);
-            AppendLog("INICIANDO SUITE " + generatorBrand + " v" + version, Accent, true);
-            AppendLog("RESOLUCAO DOS TESTES: " + config.Display.Width + "x" + config.Display.Height + " @ " + dpiScale.ToString("0.##") + "x | " + config.Display.EffectiveWidth + "x" + config.Display.EffectiveHeight + " efetiva", TextMuted, true);
-            AppendLog("PERFIL DE HARDWARE: " + gpuInfo.Profile, Warning, true);
-            AppendLog("ORDEM DE EXECUCAO: HEAVEN > VALLEY > SUPERPOSITION > FURMARK 2 > GRAVITYMARK", TextMuted, true);
-            AppendLog("GRAVITYMARK: disponivel no fluxo, atualmente escolhido para nao executar no ciclo.", TextMuted, true);
-            AppendLog("Relatorio sera salvo na pasta LOGS_TORVOTRO ao final.", TextMuted, true);
-            AppendLog(Line('─'), Accent, false);
-
-            try
-            {
-                await RunSuiteAsync(config, token);
-                SetStatus("TESTE FINALIZADO", Success);
-                GenerateReport();
-                AppendLog(Line('─'), Accent, false);
-                AppendLog("TESTE FINALIZADO.", Success, true);
-                AppendLog(Line('─'), Accent, false);
-            }
-            catch (OperationCanceledException)
-            {
-                SetStatus("CANCELADO", Warning);
-                // A cancelled run still writes a report from whatever results were gathered.
-                GenerateReport();
-                AppendLog(Line('─'), Accent, false);
-                AppendLog("TESTE CANCELADO PELO MONTADOR.", Warning, true);
-                AppendLog("RELATORIO PARCIAL SALVO.", Warning, true);
-                AppendLog(Line('─'), Accent, false);
-            }
-            catch (Exception exception)
-            {
-                SetStatus("ERRO", Danger);
-                currentStage.Text = "ERRO NA EXECUCAO";
-                // Report saving is wrapped so that a second failure only gets logged. The message
-                // box below still shows the original error.
-                try
-                {
-                    GenerateReport();
-                    SetStatus("LOG PARCIAL SALVO", Warning);
-                    AppendLog("RELATORIO PARCIAL SALVO APOS O ERRO.", Warning, true);
-                }
-                catch (Exception reportException)
-                {
-                    AppendDiagnostic("Falha ao salvar relatorio/log apos erro: " + reportException.Message);
-                    AppendLog("ATENCAO: nao foi possivel salvar todos os arquivos do relatorio apos o erro. Consulte o log.", Warning, true);
-                }
-                AppendLog(Line('─'), Danger, false);
-                AppendLog("ERRO NA EXECUCAO: " + exception.Message, Danger, true);
-                AppendLog("As etapas ja concluidas foram preservadas.", Warning, true);
-                AppendLog(Line('─'), Danger, false);
-                MessageBox.Show(exception.Message, "Erro na execucao", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-            finally
-            {
-                // isRunning is cleared first so that TelemetryTick stops storing samples. Any
-                // benchmark and the GPU-Z companion are then closed before the controls are
-                // re-enabled.
-                isRunning = false;
-                CloseCurrentProcess();
-                CloseGpuZCompanion();
-                SetControlsRunning(false);
-                HideTelemetryOverlay();
-            }
-        }
-
         private SuiteConfig ReadConfig()
         {
             return new SuiteConfig
@@ -308,28 +220,6 @@ namespace LorreTec
                 Display = ReadDisplaySelection(),
                 UseGpuZSensors = true
             };
-        }
-
-        /// <summary>
-        /// Refresh is needed because MainWindowHandle is cached by Process. This returns
-        /// IntPtr.Zero if the process exits or 35 s pass without a window, and it throws if the
-        /// token is cancelled.
-        /// </summary>
-        private async Task<IntPtr> WaitForWindowAsync(Process process, CancellationToken token)
-        {
-            DateTime until = DateTime.Now.AddSeconds(35);
-            while (!ProcessEnded(process) && DateTime.Now < until)
-            {
-                token.ThrowIfCancellationRequested();
-                try
-                {
-                    process.Refresh();
-                    if (process.MainWindowHandle != IntPtr.Zero) return process.MainWindowHandle;
-                }
-                catch { }
-                await WaitAsync(250, token);
-            }
-            return IntPtr.Zero;
         }
 
         /// <summary>
@@ -485,26 +375,6 @@ namespace LorreTec
             return " -video_mode -1 -video_fullscreen 0 -video_width " + config.Display.Width + " -video_height " + config.Display.Height + " -video_vsync 0";
         }
 
-        private async Task RunTimedStageAsync(string name, int seconds, CancellationToken token, Label relatedStatus, int completedSteps, int stageOffset, int totalSteps)
-        {
-            SafeUi(delegate
-            {
-                currentStage.Text = name + " EM EXECUCAO";
-                stageProgress.Value = 0;
-                if (relatedStatus != null) SetTestStatus(relatedStatus, "EM EXECUCAO", Accent);
-            });
-            AppendLog(LogRule(), Accent, false);
-            AppendLog("INICIANDO " + name.ToUpperInvariant() + " - " + FormatSeconds(seconds), Accent, true);
-            AppendLog(LogRule(), Accent, false);
-            // Each stage reports its percent shifted by stageOffset, and UpdateTotalProgress caps
-            // the combined value.
-            await RunStageTimerAsync(seconds, token, delegate(int percent) { UpdateTotalProgress(completedSteps, totalSteps, stageOffset + percent); });
-            SafeUi(delegate { if (relatedStatus != null) SetTestStatus(relatedStatus, "CONCLUIDO", Success); });
-            AppendLog(LogRule(), Success, false);
-            AppendLog(name.ToUpperInvariant() + " CONCLUIDO NO PRAZO EXATO", Success, true);
-            AppendLog(LogRule(), Success, false);
-        }
-
         private void UpdateTotalProgress(int completedSteps, int totalSteps, int currentPercent)
         {
             // Each finished step counts as 100 points, and the result is averaged over all steps.
@@ -579,7 +449,7 @@ namespace LorreTec
             var result = MessageBox.Show("Deseja encerrar o teste atual? O benchmark em execucao sera fechado e um relatorio parcial sera salvo.", "Encerrar testes", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (result != DialogResult.Yes) return;
             // The benchmark process is closed straight away instead of waiting for the next token
-            // check. The call in StartClicked's finally then finds currentProcess null and
+            // check. The call in StartRun's finally then finds currentProcess null and
             // returns.
             cancellation.Cancel();
             CloseCurrentProcess();

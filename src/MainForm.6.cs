@@ -56,7 +56,7 @@ namespace LorreTec
                 AppendDiagnostic(benchmark.Name + " | INICIO | PID=" + lastProcess.Id + " | Programado=" + benchmark.Seconds + " s | Executavel=" + benchmark.Path + " | Versao=" + FileVersionInfo.GetVersionInfo(benchmark.Path).FileVersion + " | Argumentos=" + benchmark.Arguments);
                 if (!previewMode)
                 {
-                    await PrepareBenchmarkWindowAsync(currentProcess, benchmark, token);
+                    await PositionBenchmarkWindowAsync(currentProcess, benchmark, token);
                     if (!ProcessEnded(currentProcess))
                     {
                         try

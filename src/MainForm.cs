@@ -115,6 +115,8 @@ namespace LorreTec {
         [DllImport("user32.dll")] static extern bool AdjustWindowRectEx(ref NativeRect rect, int style, bool menu, int exStyle);
         [DllImport("user32.dll")] static extern bool AdjustWindowRectExForDpi(ref NativeRect rect, int style, bool menu, int exStyle, uint dpi);
         [DllImport("user32.dll")] static extern uint GetDpiForWindow(IntPtr handle);
+        [DllImport("user32.dll")] static extern bool SetCursorPos(int x, int y);
+        const uint SWP_NOSIZE = 0x0001, SWP_NOZORDER = 0x0004, SWP_NOACTIVATE = 0x0010, SWP_SHOWWINDOW = 0x0040;
 
 
         public MainForm(bool preview) {
@@ -172,9 +174,8 @@ namespace LorreTec {
             } else {
                 telemetryTimer.Start();
                 // Shown handlers run in the order they were added, so the logo animation starts
-                // before hardware detection. A null sender marks this call as coming from startup
-                // rather than the button.
-                Shown += (s, e) => DetectGpuClicked(null, EventArgs.Empty);
+                // before hardware detection.
+                Shown += (s, e) => DetectGpuAsync();
             }
         }
     }

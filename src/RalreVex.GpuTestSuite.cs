@@ -63,6 +63,7 @@ namespace LorreTec {
                 // GPU-Z must be docked first: it replaces config.Display with the area left beside
                 // it, and the benchmarks are built from that reduced area.
                 await StartGpuZCompanionAsync(config, cancellation.Token);
+                ShowTelemetryOverlay(config.Display);
                 AppendDiagnostic("EXIBICAO | " + config.Display.Description + " | Monitor: " + config.Display.Monitor);
                 await RunSuiteAsync(config, cancellation.Token);
                 string finalStatus = suiteHasWarnings ? "CONCLUIDO COM AVISOS" : "CONCLUIDO";
@@ -108,7 +109,7 @@ namespace LorreTec {
                 if (gpuZCompanionProcess == null) throw new InvalidOperationException("Não foi possível abrir o GPU-Z.");
                 IntPtr sensorsWindowHandle = await WaitForWindowAsync(gpuZCompanionProcess, token);
                 if (sensorsWindowHandle == IntPtr.Zero) throw new InvalidOperationException("A janela do GPU-Z não ficou disponível a tempo.");
-                RECT originalBounds;
+                NativeRect originalBounds;
                 if (!GetWindowRect(sensorsWindowHandle, out originalBounds)) throw new InvalidOperationException("Não foi possível medir a janela do GPU-Z.");
                 originalGpuZBounds = originalBounds;
                 // At least 300 px is requested; a window measured at 280 px wide is docked as 300
@@ -168,80 +169,6 @@ namespace LorreTec {
                 if (config.UseGravityMark) { await RunBenchmarkAsync(BuildGravityMark(config), gravityMarkStatus, completed, config.TotalSteps, token); completed++; }
                 if (config.UseFurmark2) { await RunBenchmarkAsync(BuildFurmark2(config), furmark2Status, completed, config.TotalSteps, token); completed++; }
             }
-        }
-
-        private async Task RunBenchmarkAsync(BenchmarkDefinition benchmark, Label statusLabel, int completed, int totalSteps, CancellationToken token) {
-            // A missing executable still counts as a finished step and only marks the suite with
-            // warnings, so the remaining tests keep running.
-            if (!File.Exists(benchmark.Executable)) {
-                AppendBenchmarkEvent("BENCHMARK", benchmark.Name + " | Status: erro", 0,
-                    benchmark.Name + " nao foi aberto nem aprovado nesta estacao. Arquivo esperado: " + benchmark.Executable, Warning);
-                SetStepCounter(completed, totalSteps);
-                SafeUi(delegate {
-                    SetTestStatus(statusLabel, "NAO ENCONTRADO", Warning);
-                    stageProgress.Value = 0;
-                });
-                suiteHasWarnings = true;
-                results.Add(new StageResult { Name = benchmark.Name, Passed = false, Elapsed = TimeSpan.Zero, Detail = "Executável não encontrado." });
-                return;
-            }
-
-            // Taken before launch and window placement, so the reported elapsed time includes
-            // them. The progress timer below starts only after placement.
-            DateTime started = DateTime.Now;
-            SafeUi(delegate {
-                currentStage.Text = benchmark.Name + " EM EXECUCAO";
-                SetTestStatus(statusLabel, "EXECUTANDO", Accent);
-            });
-            AppendBenchmarkEvent("BENCHMARK", benchmark.Name + " | Status: analise em andamento", 0,
-                "Abrindo " + benchmark.Name + ".", Accent);
-            Process process = StartBenchmarkProcess(benchmark);
-            BenchmarkWindowObservation observation = benchmark.WindowPlacement == null
-                ? null
-                : await WaitAndPositionBenchmarkWindowAsync(benchmark, process, token);
-            if (observation != null) windowObservations.Add(observation);
-            AppendDiagnostic(benchmark.Name + " executado de: " + benchmark.Executable);
-            AppendDiagnostic(benchmark.Name + " | Args: " + benchmark.Arguments);
-            AppendDiagnostic(FormatSafeWindowObservation(benchmark.Name, observation));
-
-            Stopwatch timer = Stopwatch.StartNew(); TimeSpan target = TimeSpan.FromMinutes(benchmark.Minutes);
-            // The stage ends only when the process exits. benchmark.Minutes drives the display and
-            // never stops the process.
-            while (!ProcessEnded(process)) {
-                token.ThrowIfCancellationRequested();
-                // Capped at 99 while the process runs, so 100 appears only after exit. With 10
-                // minutes, 300 s gives 50%, and past 10 minutes it stays at 99 with 00:00:00
-                // remaining.
-                int percent = Math.Min(99, (int)Math.Round(Math.Min(timer.Elapsed.TotalSeconds, target.TotalSeconds) * 100.0 / target.TotalSeconds));
-                TimeSpan remaining = target - timer.Elapsed; if (remaining < TimeSpan.Zero) remaining = TimeSpan.Zero;
-                UpdateRunDisplay(percent, benchmark.Name, remaining, completed, totalSteps);
-                SafeUi(delegate {
-                    currentStage.Text = benchmark.Name + " EM EXECUCAO";
-                    timerStatus.Text = remaining.ToString(@"hh\:mm\:ss");
-                    stageProgress.Value = percent;
-                    SetTestStatus(statusLabel, "EXECUTANDO  " + percent + "%", Accent);
-                });
-                // A 900 ms refresh interval; a cancelled token throws here as well as at the check
-                // above.
-                await Task.Delay(900, token);
-            }
-            TimeSpan elapsed = DateTime.Now - started;
-            StageResult result = FinishProcess(benchmark.Name, process, elapsed);
-            AppendBenchmarkEvent("BENCHMARK", benchmark.Name + " | Status: " + (result.Passed ? "concluido" : "erro"),
-                elapsed.TotalSeconds,
-                result.Passed
-                    ? benchmark.Name + " foi concluido com codigo 0."
-                    : benchmark.Name + " nao foi aprovado: " + result.Detail,
-                result.Passed ? Success : Danger);
-            results.Add(result);
-            // completed + 1 because this step is now finished, whatever its result.
-            SetStepCounter(completed + 1, totalSteps);
-            string finalState = result.Passed ? "APROVADO" : "ERRO";
-            Color finalColor = result.Passed ? Success : Danger;
-            SafeUi(delegate {
-                SetTestStatus(statusLabel, finalState, finalColor);
-                stageProgress.Value = 100;
-            });
         }
     }
 }
