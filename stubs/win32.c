@@ -1,11 +1,18 @@
 /*
- * Stand-in for the Windows window manager (user32.dll) on Linux, where Mono maps user32.dll to
- * this library (App.config). It keeps each window's placement from SetWindowPos and its styles
- * from SetWindowLong, and answers GetWindowRect, GetClientRect and GetWindowLong from them.
- * No real window is moved: under Mono the forms are drawn by X11 and know nothing of this table.
+ * Stand-in for the Windows window manager (user32.dll) and for kernel32's file mappings on
+ * Linux, where Mono maps both DLLs to this library (App.config). It keeps each window's placement
+ * from SetWindowPos and its styles from SetWindowLong, and answers GetWindowRect, GetClientRect
+ * and GetWindowLong from them. No real window is moved: under Mono the forms are drawn by X11
+ * and know nothing of this table. A named file mapping is the POSIX shared memory of that name,
+ * mapped read-only.
  */
+#include <fcntl.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <string.h>
+#include <sys/mman.h>
+#include <sys/stat.h>
+#include <unistd.h>
 
 typedef intptr_t HWND;
 typedef int BOOL;
@@ -93,3 +100,40 @@ BOOL SetCursorPos(int x, int y) { return 1; }
 HWND FindWindowEx(HWND parent, HWND after, const char *class_name, const char *name) { return 0; }
 intptr_t SendMessage(HWND handle, unsigned message, intptr_t w_param, intptr_t l_param) { return 0; }
 int GetDlgCtrlID(HWND handle) { return 0; }
+
+typedef struct { void *address; size_t length; } View;
+
+static View views[64];
+
+/* Windows' NULL handle is 0, a valid descriptor, so handles are descriptors plus one. */
+intptr_t OpenFileMapping(unsigned access, BOOL inherit, const char *name)
+{
+    char path[300];
+    snprintf(path, sizeof path, "/%s", name);
+    int descriptor = shm_open(path, O_RDONLY, 0);
+    return descriptor < 0 ? 0 : descriptor + 1;
+}
+
+/* A length of 0 maps the whole mapping. */
+void *MapViewOfFile(intptr_t mapping, unsigned access, unsigned offset_high, unsigned offset_low, size_t length)
+{
+    struct stat status;
+    if (length == 0 && fstat(mapping - 1, &status) == 0) length = status.st_size;
+    void *address = mmap(0, length, PROT_READ, MAP_SHARED, mapping - 1, ((off_t)offset_high << 32) | offset_low);
+    if (address == MAP_FAILED) return 0;
+    for (int i = 0; i < 64; i++)
+        if (!views[i].address) { views[i].address = address; views[i].length = length; break; }
+    return address;
+}
+
+BOOL UnmapViewOfFile(void *address)
+{
+    for (int i = 0; i < 64; i++)
+        if (views[i].address == address) {
+            views[i].address = 0;
+            return munmap(address, views[i].length) == 0;
+        }
+    return 0;
+}
+
+BOOL CloseHandle(intptr_t handle) { return close(handle - 1) == 0; }
