@@ -17,7 +17,15 @@ namespace LorreTec
             Action[] tests =
             {
                 MainForm.VerifyGpuConfiguration,
-                MainForm.VerifyUpdates
+                MainForm.VerifyUpdates,
+                MainForm.VerifyGpuDetection,
+                MainForm.VerifyLiveTelemetry,
+                MainForm.VerifyMonitorReading,
+                MainForm.VerifyTelemetryOverlay,
+                MainForm.VerifyReport,
+                MainForm.VerifySuiteSettings,
+                MainForm.VerifyUpdateClient,
+                MainForm.VerifyComponentPaths
             };
             int passed = 0, failed = 0;
             foreach (Action test in tests)
