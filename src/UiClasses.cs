@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -60,7 +61,7 @@ namespace LorreTec
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             // The last pixel row and column are left for the border pen.
             Rectangle card = new Rectangle(0, 0, Width - 1, Height - 1);
-            int diameter = System.Math.Max(1, CornerRadius * 2);
+            int diameter = Math.Max(1, CornerRadius * 2);
             using (GraphicsPath path = new GraphicsPath())
             {
                 path.AddArc(card.Left, card.Top, diameter, diameter, 180, 90);
