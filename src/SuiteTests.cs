@@ -104,8 +104,9 @@ namespace LorreTec
                 using (Process process = Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--report-preview \"" + preview + "\"") { UseShellExecute = false }))
                 {
                     if (!process.WaitForExit(60000)) process.Kill();
-                    GpuEditionTests.Require(process.ExitCode == 0 && File.ReadAllText(preview).Contains("DADOS DEMONSTRATIVOS") &&
-                        File.ReadAllText(preview).Contains("NVIDIA GeForce RTX 3070"), "--report-preview writes the demonstration report");
+                    string report = File.ReadAllText(preview);
+                    GpuEditionTests.Require(process.ExitCode == 0 && report.Contains("DADOS DEMONSTRATIVOS") &&
+                        report.Contains("NVIDIA GeForce RTX 3070"), "--report-preview writes the demonstration report");
                 }
             }
             finally
