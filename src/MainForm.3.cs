@@ -151,9 +151,9 @@ namespace LorreTec
             }
             finally
             {
-                // Cleanup first asks GPU-Z to close and kills it after 1.5 s, then deletes the
-                // dump. Errors here are swallowed so they never replace the method's result or
-                // exception.
+                // Cleanup first asks GPU-Z to close and kills it after 1.5 s, then releases the
+                // Process and deletes the dump. Errors here are swallowed so they never replace the
+                // method's result or exception.
                 try
                 {
                     if (process != null && !process.HasExited)
@@ -162,6 +162,8 @@ namespace LorreTec
                         if (!process.WaitForExit(1500)) process.Kill();
                     }
                 }
+                catch { }
+                try { if (process != null) process.Dispose(); }
                 catch { }
                 try { if (File.Exists(tempFile)) File.Delete(tempFile); }
                 catch { }
@@ -601,6 +603,7 @@ namespace LorreTec
             if (liveLog.InvokeRequired)
             {
                 liveLog.BeginInvoke(new Action<string, Color, bool>(AppendLog), message, color, save);
+                return;
             }
             else
             {

@@ -123,7 +123,7 @@ namespace LorreTec
             divider.Size = new Size(574, 1);
             Controls.Add(divider);
 
-            // Columns start 88 to 109 px apart and each value label is 92 px wide, so longer text
+            // Columns start 88 to 109 px apart and each value label is 88 px wide, so longer text
             // ends in an ellipsis instead of spilling over.
             AddMetric("TEMP", out temperatureValue, 18);
             AddMetric("CORE", out coreValue, 112);
@@ -163,7 +163,7 @@ namespace LorreTec
 
             value = MakeLabel("--", 10F, FontStyle.Bold, OverlayText);
             value.Location = new Point(x, 58);
-            value.Size = new Size(92, 23);
+            value.Size = new Size(88, 23);
             value.AutoEllipsis = true;
             Controls.Add(value);
         }
