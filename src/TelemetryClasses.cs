@@ -142,7 +142,7 @@ namespace LorreTec
                 int expectedEntrySize = Marshal.SizeOf(typeof(MahmEntry));
                 // The sizes must be at least the local struct sizes so each read stays inside one
                 // record. The 1024 cap bounds the loop.
-                if (header.HeaderSize < (uint)Marshal.SizeOf(typeof(MahmHeader)) || header.EntrySize < expectedEntrySize || header.NumEntries > 1024) return null;
+                if (header.HeaderSize < Marshal.SizeOf(typeof(MahmHeader)) || header.EntrySize < expectedEntrySize || header.NumEntries > 1024) return null;
 
                 TelemetrySample sample = new TelemetrySample();
                 sample.Timestamp = DateTime.Now;
@@ -159,8 +159,8 @@ namespace LorreTec
                     // Skipped readings leave the field null.
                     if (!IsValid(entry.Data)) continue;
 
-                    string sourceName = ((entry.SourceName ?? entry.LocalizedSourceName ?? "").ToLowerInvariant());
-                    string sourceUnits = ((entry.SourceUnits ?? entry.LocalizedSourceUnits ?? "").ToLowerInvariant());
+                    string sourceName = (entry.SourceName ?? entry.LocalizedSourceName ?? "").ToLowerInvariant();
+                    string sourceUnits = (entry.SourceUnits ?? entry.LocalizedSourceUnits ?? "").ToLowerInvariant();
 
                     // VRAM identificada pelo nome da fonte, com unidade em MB.
                     if (entry.Gpu == Gpu0 && (sourceName.Contains("memory usage") || sourceName.Contains("dedicated memory") || sourceName.Contains("vram usage")))
@@ -171,18 +171,17 @@ namespace LorreTec
                     }
 
                     if (entry.Gpu != Gpu0) continue;
-                    // Case values equal the Source constants above. If an ID repeats, the later
-                    // entry wins.
+                    // If an ID repeats, the later entry wins.
                     switch (entry.SourceId)
                     {
-                        case 0: sample.Temperature = entry.Data; break;
-                        case 16: sample.FanPercent = entry.Data; break;
-                        case 17: sample.FanRpm = entry.Data; break;
-                        case 32: sample.CoreClock = entry.Data; break;
-                        case 34: sample.MemoryClock = entry.Data; break;
-                        case 48: sample.GpuUsage = entry.Data; break;
-                        case 96: sample.PowerPercent = entry.Data; break;
-                        case 97: sample.PowerWatts = entry.Data; break;
+                        case SourceGpuTemperature: sample.Temperature = entry.Data; break;
+                        case SourceFanSpeed: sample.FanPercent = entry.Data; break;
+                        case SourceFanTachometer: sample.FanRpm = entry.Data; break;
+                        case SourceCoreClock: sample.CoreClock = entry.Data; break;
+                        case SourceMemoryClock: sample.MemoryClock = entry.Data; break;
+                        case SourceGpuUsage: sample.GpuUsage = entry.Data; break;
+                        case SourceGpuRelativePower: sample.PowerPercent = entry.Data; break;
+                        case SourceGpuAbsolutePower: sample.PowerWatts = entry.Data; break;
                     }
                 }
 
@@ -220,7 +219,7 @@ namespace LorreTec
                 MahmHeader header = (MahmHeader)Marshal.PtrToStructure(view, typeof(MahmHeader));
                 if (header.Signature != MahmSignature || header.EntrySize < Marshal.SizeOf(typeof(MahmEntry))) return "Invalid shared memory header.";
 
-                System.Text.StringBuilder builder = new System.Text.StringBuilder();
+                StringBuilder builder = new StringBuilder();
                 for (uint i = 0; i < header.NumEntries && i < 1024; i++)
                 {
                     long offset = header.HeaderSize + (long)i * header.EntrySize;
