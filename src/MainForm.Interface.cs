@@ -415,18 +415,12 @@ namespace LorreTec
             // the control with BeginInvoke.
             brandLogoFrameChanged = delegate (object sender, EventArgs e)
             {
-                MethodInvoker refresh = null;
                 try
                 {
                     // BeginInvoke needs a live window handle. The checks cover a form that is
                     // closing or not yet shown.
                     if (IsDisposed || brandLogoView.IsDisposed || !brandLogoView.IsHandleCreated) return;
-                    PictureBox target = brandLogoView;
-                    if (refresh == null) refresh = delegate ()
-                    {
-                        RefreshAnimatedLogo();
-                    };
-                    target.BeginInvoke(refresh);
+                    brandLogoView.BeginInvoke(new MethodInvoker(RefreshAnimatedLogo));
                 }
                 catch
                 {

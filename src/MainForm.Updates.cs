@@ -330,7 +330,7 @@ namespace LorreTec
                 form.updateFetcher = delegate
                 {
                     fetches++;
-                    return System.Threading.Tasks.Task.FromResult(next);
+                    return Task.FromResult(next);
                 };
                 form.updateMessage = delegate (string message)
                 {
@@ -388,7 +388,7 @@ namespace LorreTec
                 {
                     form.updateFetcher = delegate
                     {
-                        return System.Threading.Tasks.Task.FromResult(
+                        return Task.FromResult(
                             AutoUpdateClient.Parse(AutoUpdateTests.Manifest(version)));
                     };
                     AutoUpdateTests.Pump(form.CheckUpdatesAsync(true));
@@ -398,8 +398,8 @@ namespace LorreTec
 
                 form.updateFetcher = delegate
                 {
-                    var offline = new System.Threading.Tasks.TaskCompletionSource<UpdateRelease>();
-                    offline.SetException(new System.IO.IOException("offline"));
+                    var offline = new TaskCompletionSource<UpdateRelease>();
+                    offline.SetException(new IOException("offline"));
                     return offline.Task;
                 };
                 // The automatic check goes offline: no message, and tests can still start.
@@ -410,13 +410,13 @@ namespace LorreTec
                 GpuEditionTests.Require(messages == 3 && form.updateButton.Enabled,
                     "Manual error explained and retry possible");
 
-                var waiting = new System.Threading.Tasks.TaskCompletionSource<UpdateRelease>();
+                var waiting = new TaskCompletionSource<UpdateRelease>();
                 form.lastUpdateNotice = null;
                 form.updateFetcher = delegate
                 {
                     return waiting.Task;
                 };
-                System.Threading.Tasks.Task inFlight = form.CheckUpdatesAsync(true);
+                Task inFlight = form.CheckUpdatesAsync(true);
                 GpuEditionTests.Require(!inFlight.IsCompleted && !form.updateButton.Enabled &&
                     form.startButton.Enabled, "HTTP check does not block starting tests");
                 // A test starts while the request is in flight. The result must stay pending and
@@ -441,7 +441,7 @@ namespace LorreTec
                 form.updateFetcher = delegate
                 {
                     fetches++;
-                    return System.Threading.Tasks.Task.FromResult(next);
+                    return Task.FromResult(next);
                 };
                 // An automatic check during a test returns before calling the fetcher.
                 form.isRunning = true;
@@ -455,7 +455,7 @@ namespace LorreTec
             // Disposed explicitly while the request is still pending. The fetcher's token must
             // then be cancelled, and the late result must produce no dialog or message.
             MainForm closingForm = new MainForm(true);
-            var delayed = new System.Threading.Tasks.TaskCompletionSource<UpdateRelease>();
+            var delayed = new TaskCompletionSource<UpdateRelease>();
             System.Threading.CancellationToken observed =
                 System.Threading.CancellationToken.None;
             int lateNotices = 0;
@@ -473,7 +473,7 @@ namespace LorreTec
             {
                 lateNotices++;
             };
-            System.Threading.Tasks.Task pending = closingForm.CheckUpdatesAsync(true);
+            Task pending = closingForm.CheckUpdatesAsync(true);
             closingForm.Dispose();
             GpuEditionTests.Require(observed.IsCancellationRequested,
                 "Closing cancels in-flight update request");
