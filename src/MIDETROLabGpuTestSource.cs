@@ -1,8 +1,5 @@
 using System;
-using System.Media;
-using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 

@@ -1,11 +1,8 @@
 using System;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace LorreTec {
