@@ -68,8 +68,7 @@ namespace LorreTec
             SetStatus("Detectando GPU", Warning);
             try
             {
-                GpuInfo info = await Task.Run(() => ReadGpuInfo());
-                gpuInfo = info;
+                gpuInfo = await Task.Run(() => ReadGpuInfo());
                 UpdateGpuCard();
                 SetStatus(gpuInfo.Profile == "HIGH" ? "GPU HIGH" : "GPU LOW", Warning);
                 if (gpuInfo.IsDetected)

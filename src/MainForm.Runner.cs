@@ -20,8 +20,8 @@ namespace LorreTec
             token.ThrowIfCancellationRequested();
             if (!File.Exists(benchmark.Path))
             {
-                suiteHasWarnings = true; string missingText = benchmark.Name + " nao encontrado. Etapa ignorada.";
-                AppendLog("[" + benchmark.Name + "] AVISO: " + missingText, Warning, true);
+                suiteHasWarnings = true;
+                AppendLog("[" + benchmark.Name + "] AVISO: " + benchmark.Name + " nao encontrado. Etapa ignorada.", Warning, true);
                 SafeUi(() => SetTestStatus(statusLabel, "NÃO ENCONTRADO", Warning));
                 results.Add(DateTime.Now.ToString("s") + " | " + benchmark.Name + " | NAO ENCONTRADO");
                 UpdateTotalProgress(completedSteps + 1, totalSteps, 0);
